@@ -46,7 +46,7 @@ namespace Leap.Diagnostics.Logic
         public Error GetById(int errorId)
         {
             if (errorId > 0) {
-                return (Error)dal.GetById(errorId);
+                return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.Error, Error>(dal.GetById(errorId));
             }
             else {
                 throw new Exception("Leap.Diagnostics.Logic.Error.GetById: " + ERROR_INT_VALUE);

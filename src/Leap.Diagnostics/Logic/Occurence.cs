@@ -61,7 +61,7 @@ namespace Leap.Diagnostics.Logic
         {
             if (occurenceId > 0)
             {
-                return (Occurence)dal.GetById(occurenceId);
+                return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.Occurence, Occurence>(dal.GetById(occurenceId));
             }
             else
             {

@@ -36,7 +36,7 @@ namespace Leap.Diagnostics.Logic
         {
             if (tagId > 0)
             {
-                return (Tag)dal.GetById(tagId);
+                return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.Tag, Tag>(dal.GetById(tagId));
             }
             else
             {

@@ -79,7 +79,7 @@ namespace Leap.Diagnostics.Logic
         {
             if (tagsErrorId > 0)
             {
-                return (TagsError)dal.GetById(tagsErrorId);
+                return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.TagsError, TagsError>(dal.GetById(tagsErrorId));
             }
             else
             {
