@@ -25,7 +25,7 @@ namespace SqlServerStandIn
 
         public List<object[]> Where(string column, object value)
         {
-            int index = Array.FindIndex(Columns, c => string.Equals(c, column, StringComparison.OrdinalIgnoreCase));
+            int index = Array.IndexOf(Columns, column);
             return Rows.FindAll(r => Database.Same(r[index], value));
         }
 
@@ -100,11 +100,12 @@ namespace SqlServerStandIn
             procedures["Errors_GetByOccurences"] = p => new Result(errors, ((string)p["@Ids"]).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(id => occurences.Find(int.Parse(id))).Where(o => o != null).Select(o => errors.Find(o[2])).Where(e => e != null).Distinct());
             procedures["Errors_Search"] = p => Search(p, true);
+            Func<Dictionary<string, object>, Result> insertOccurence = procedures["Occurences_Insert"];
             procedures["Occurences_Insert"] = p =>
             {
-                int id = occurences.Insert(p);
-                queue.Enqueue(id);
-                return new Result(null, null).Output("@OccurenceId", id);
+                Result result = insertOccurence(p);
+                queue.Enqueue((int)result.Outputs["@OccurenceId"]);
+                return result;
             };
             procedures["Occurences_GetByErrorId"] = p => new Result(occurences, occurences.Where("Errors_ErrorId", p["@Errors_ErrorId"]));
             procedures["Occurences_Search"] = p => Search(p, false);

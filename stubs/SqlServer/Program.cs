@@ -131,9 +131,6 @@ namespace SqlServerStandIn
                 case 0x03: // RPC: one stored procedure
                     Rpc(w, message);
                     break;
-                case 0x06: // attention
-                    Done(w, 0xFD, 0x20, 0);
-                    break;
                 default:
                     Done(w, 0xFD, 0, 0);
                     break;
@@ -208,23 +205,21 @@ namespace SqlServerStandIn
                     byte[] bytes = r.ReadBytes(length);
                     if (type == 0x24) return new Guid(bytes);
                     if (type == 0x6F) return sqlEpoch.AddDays(BitConverter.ToInt32(bytes, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(bytes, 4) * 100000.0 / 3));
-                    return length == 8 ? (object)BitConverter.ToInt64(bytes, 0) : BitConverter.ToInt32(bytes, 0);
+                    return BitConverter.ToInt32(bytes, 0);
                 case 0xA7: // BIGVARCHAR
                 case 0xAF: // BIGCHAR
-                case 0xE7: // NVARCHAR
                 case 0xEF: // NCHAR
-                    Encoding encoding = type >= 0xE7 ? Encoding.Unicode : codePage;
+                    Encoding encoding = type == 0xEF ? Encoding.Unicode : codePage;
                     ushort max = r.ReadUInt16();
                     r.ReadBytes(5);
                     if (max == 0xFFFF) return ReadPlp(r, encoding);
                     ushort size = r.ReadUInt16();
                     return size == 0xFFFF ? null : encoding.GetString(r.ReadBytes(size));
                 case 0x23: // TEXT
-                case 0x63: // NTEXT
                     r.ReadInt32();
                     r.ReadBytes(5);
                     int textLength = r.ReadInt32();
-                    return textLength == -1 ? null : (type == 0x63 ? Encoding.Unicode : codePage).GetString(r.ReadBytes(textLength));
+                    return textLength == -1 ? null : codePage.GetString(r.ReadBytes(textLength));
                 default:
                     throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
             }
