@@ -21,9 +21,11 @@ namespace Leap.Diagnostics.Tests
             Assert.Equal(1, totalRows);
             Error error = Assert.Single(found);
             Assert.Equal(saved.Id, error.Id);
+            Assert.Equal(saved.Hash, error.Hash);
             Assert.Equal("stored message", error.ErrorMessage);
             Assert.Equal("stored stack", error.StackTrace);
             Assert.Equal(tag + ";shared;", error.TagsToString());
+            Assert.Equal(tag + ";shared;", saved.TagsToString());
             Assert.Equal(1, error.TotalOccurences);
             Assert.Equal(saved.Guid, error.LastOccurence.Guid);
             Assert.Equal(saved.Hash, new Error().GetById(saved.Id).Hash);

@@ -19,6 +19,8 @@ namespace Leap.Diagnostics.Tests
             Assert.Equal(saved.Id, byGuid.ErrorId);
             Assert.Equal("stored message", byGuid.Error.ErrorMessage);
             Assert.Equal(new DateTime(2026, 4, 1), byGuid.ThrownAt);
+            byGuid.Error.ErrorMessage = "changed message";
+            Assert.Equal("changed message", byGuid.Error.ErrorMessage);
 
             Assert.Equal(new[] { byGuid.Id }, Occurence.Search(new ErrorSearch { Tags = new List<string> { tag } }).Select(o => o.Id));
             Assert.Equal(new[] { byGuid.Id }, new Occurence().GetByErrorId(saved.Id).Select(o => o.Id));

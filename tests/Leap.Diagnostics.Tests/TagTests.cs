@@ -24,6 +24,12 @@ namespace Leap.Diagnostics.Tests
             Assert.Equal(link.Id, TagsError.GetByErrorIdAndTagId(error.Id, tag.Id).Id);
             Assert.Equal(tag.Id, new TagsError().GetById(link.Id).Tag.Id);
             Assert.Equal(name, new TagsError(link.Id).Tag.TagName);
+            link.Error.ErrorMessage = "changed message";
+            Assert.Equal("changed message", link.Error.ErrorMessage);
+
+            TagsError unsaved = new TagsError(new Tag("unsaved tag"), new Error { ErrorMessage = "unsaved message" });
+            Assert.Equal("unsaved tag", unsaved.Tag.TagName);
+            Assert.Equal("unsaved message", unsaved.Error.ErrorMessage);
         }
 
         [Fact]

@@ -327,6 +327,8 @@ namespace Leap.Diagnostics.Data
 			index++;
 			entity.ErrorMessage = reader.IsDBNull(index) ? string.Empty : reader.GetString(index);
 			index++;
+			entity.Hash = reader.IsDBNull(index) ? string.Empty : reader.GetString(index);
+			index++;
 
 			return entity;
 		}

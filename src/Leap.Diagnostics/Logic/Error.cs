@@ -99,6 +99,7 @@ namespace Leap.Diagnostics.Logic
                 if (!m_tagsLoaded && Id > 0)
                 {
                     List<TagsError> tagsErrors = new TagsError().GetByErrorId(Id);
+                    m_tags.Clear();
 
                     foreach (TagsError tagsError in tagsErrors)
                     {

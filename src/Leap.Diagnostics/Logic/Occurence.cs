@@ -38,7 +38,7 @@ namespace Leap.Diagnostics.Logic
         {
             get
             {
-                if (base.Error != null)
+                if (base.Error != null && !(base.Error is Error))
                 {
                     if (base.Error.Id > 0)
                     {
@@ -46,7 +46,7 @@ namespace Leap.Diagnostics.Logic
                     }
                     else
                     {
-                        base.Error = new Error();
+                        base.Error = new Error(base.Error);
                     }
 
                 }

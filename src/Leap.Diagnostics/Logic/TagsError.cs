@@ -37,7 +37,7 @@ namespace Leap.Diagnostics.Logic
         {
             get
             {
-                if (base.Tag != null)
+                if (base.Tag != null && !(base.Tag is Tag))
                 {
                     if (base.Tag.Id > 0)
                     {
@@ -45,7 +45,7 @@ namespace Leap.Diagnostics.Logic
                     }
                     else
                     {
-                        base.Tag = new Tag();
+                        base.Tag = new Tag(base.Tag);
                     }
                 
                 }
@@ -58,7 +58,7 @@ namespace Leap.Diagnostics.Logic
         {
             get
             {
-                if (base.Error != null)
+                if (base.Error != null && !(base.Error is Error))
                 {
                     if (base.Error.Id > 0)
                     {
@@ -66,7 +66,7 @@ namespace Leap.Diagnostics.Logic
                     }
                     else
                     {
-                        base.Error = new Error();
+                        base.Error = new Error(base.Error);
                     }
                 
                 }
