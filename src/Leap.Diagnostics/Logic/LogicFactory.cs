@@ -6,44 +6,40 @@ namespace Leap.Diagnostics.Logic
 {
     public class LogicFactory
     {
-        public static Logic ConvertToLogic<Model, Logic>(Model source) where Logic: Model, new()
+        public static TLogic ConvertToLogic<TModel, TLogic>(TModel source) where TLogic: TModel, new()
         {
             if (source == null)
             {
-                return default(Logic);
+                return default(TLogic);
             }
 
-            ConstructorInfo mi = typeof(Logic).GetConstructor(BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(Model) }, null);
+            ConstructorInfo constructor = typeof(TLogic).GetConstructor(BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(TModel) }, null);
 
-            return (Logic)mi.Invoke(new object[] { source });
+            return (TLogic)constructor.Invoke(new object[] { source });
         }
 
-        public static List<Logic> ConvertObjectListToLogicList<Model, Logic>(List<Model> source) where Logic: new()
+        public static List<TLogic> ConvertObjectListToLogicList<TModel, TLogic>(List<TModel> source) where TLogic: new()
         {
-            List<Logic> result = new List<Logic>();
+            List<TLogic> result = new List<TLogic>();
 
-            foreach (Model mod in source)
+            foreach (TModel model in source)
             {
-                ConstructorInfo mi = typeof(Logic).GetConstructor(BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(Model) }, null);
+                ConstructorInfo constructor = typeof(TLogic).GetConstructor(BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(TModel) }, null);
 
-                object obj = (Logic)mi.Invoke(new object[] { mod });
-
-                result.Add((Logic)obj);
+                result.Add((TLogic)constructor.Invoke(new object[] { model }));
 
             }
 
             return result;
         }
 
-        public static List<Model> ConvertLogicListToObjectList<Model, Logic>(List<Logic> source)
+        public static List<TModel> ConvertLogicListToObjectList<TModel, TLogic>(List<TLogic> source)
         {
-            List<Model> result = new List<Model>();
+            List<TModel> result = new List<TModel>();
 
-            foreach (Logic log in source)
+            foreach (TLogic logic in source)
             {
-                object t = log;
-
-                result.Add((Model)t);
+                result.Add((TModel)(object)logic);
             }
 
             return result;
