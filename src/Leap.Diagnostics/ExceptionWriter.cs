@@ -23,14 +23,14 @@ namespace Leap.Diagnostics
 
         public static string Record(string message, string machineName, string stackTrace, string[] categories, string[] layers, string[] systems, Exception ex, string[] tags)
         {
-            ExceptionRecord x = ToExceptionRecord(message, machineName, stackTrace, categories, layers, systems, ex, tags);
+            ExceptionRecord record = ToExceptionRecord(message, machineName, stackTrace, categories, layers, systems, ex, tags);
 
             using (IExceptionLogger exceptionLogger = m_exceptionLoggerFactory.Create())
             {
-                exceptionLogger.Record(x);
+                exceptionLogger.Record(record);
             }
 
-            return x.Guid;
+            return record.Guid;
         }
 
         public static string Record(string message, string machineName, string stackTrace, string[] categories, string[] layers, string[] systems, Exception ex)
@@ -131,17 +131,17 @@ namespace Leap.Diagnostics
             GetAssemblyAttributes<SystemAttribute>(ex, systems);
         }
 
-        private static void GetExceptionAttributes<Attribute>(Exception ex, Stack<string> results)
+        private static void GetExceptionAttributes<TAttribute>(Exception ex, Stack<string> results)
         {
-            object[] attributes = ex.GetType().GetCustomAttributes(typeof(Attribute), true);
-            foreach (Attribute a in attributes)
+            object[] attributes = ex.GetType().GetCustomAttributes(typeof(TAttribute), true);
+            foreach (TAttribute a in attributes)
             {
                 if (results.Count == 0 || results.Peek() != a.ToString())
                     results.Push(a.ToString());
             }
         }
 
-        private static void GetAssemblyAttributes<Attribute>(Exception ex, Stack<string> results)
+        private static void GetAssemblyAttributes<TAttribute>(Exception ex, Stack<string> results)
         {
             StackFrame[] frames = GetStackFrames(ex);
             foreach (StackFrame sf in frames)
@@ -163,8 +163,8 @@ namespace Leap.Diagnostics
                         }
                     }
 
-                    object[] attributes = assembly.GetCustomAttributes(typeof(Attribute), true);
-                    foreach (Attribute a in attributes)
+                    object[] attributes = assembly.GetCustomAttributes(typeof(TAttribute), true);
+                    foreach (TAttribute a in attributes)
                     {
                         if (results.Count == 0 || results.Peek() != a.ToString())
                             results.Push(a.ToString());
@@ -189,15 +189,15 @@ namespace Leap.Diagnostics
             return false;
         }
 
-        private static void GetClassAttributes<Attribute>(Exception ex, Stack<string> results)
+        private static void GetClassAttributes<TAttribute>(Exception ex, Stack<string> results)
         {
             StackFrame[] frames = GetStackFrames(ex);
             foreach (StackFrame sf in frames)
             {
                 if (sf.GetMethod().DeclaringType != null)
                 {
-                    object[] attributes = sf.GetMethod().DeclaringType.GetCustomAttributes(typeof(Attribute), true);
-                    foreach (Attribute a in attributes)
+                    object[] attributes = sf.GetMethod().DeclaringType.GetCustomAttributes(typeof(TAttribute), true);
+                    foreach (TAttribute a in attributes)
                     {
                         if (results.Count == 0 || results.Peek() != a.ToString())
                             results.Push(a.ToString());
@@ -206,15 +206,15 @@ namespace Leap.Diagnostics
             }
         }
 
-        private static void GetMethodAttributes<Attribute>(Exception ex, Stack<string> results)
+        private static void GetMethodAttributes<TAttribute>(Exception ex, Stack<string> results)
         {
             StackFrame[] frames = GetStackFrames(ex);
             foreach (StackFrame sf in frames)
             {
                 if (sf.GetMethod().DeclaringType != null)
                 {
-                    object[] attributes = sf.GetMethod().GetCustomAttributes(typeof(Attribute), true);
-                    foreach (Attribute a in attributes)
+                    object[] attributes = sf.GetMethod().GetCustomAttributes(typeof(TAttribute), true);
+                    foreach (TAttribute a in attributes)
                     {
                         results.Push(a.ToString());
                     }
@@ -224,18 +224,15 @@ namespace Leap.Diagnostics
 
         private static StackFrame[] GetStackFrames(Exception ex)
         {
-            StackTrace trace = GetStackTrace(ex);
-
-
-            return trace.GetFrames();
+            return GetStackTrace(ex).GetFrames();
         }
 
         private static StackTrace GetStackTrace(Exception ex)
         {
-            StackTrace valTrace = new StackTrace(ex);
-            if (valTrace.GetFrames() == null)
-                valTrace = new StackTrace();
-            return valTrace;
+            StackTrace trace = new StackTrace(ex);
+            if (trace.GetFrames() == null)
+                trace = new StackTrace();
+            return trace;
         }
 
         private static string GetStackTraceLiteral(Exception ex)
