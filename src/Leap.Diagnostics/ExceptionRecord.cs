@@ -59,13 +59,13 @@ namespace Leap.Diagnostics
 	    }
         public ExceptionRecord(
             System.DateTime thrownAt, string errorMessage, string stackTrace, string[] layers, 
-            string[] systems, string ExceptionXml, string machineName, string[] categories,
+            string[] systems, string exceptionXml, string machineName, string[] categories,
             string guid)
         {
             this.ThrownAt = thrownAt;
             this.ErrorMessage = errorMessage;
             this.StackTrace = stackTrace;
-            this.ExceptionXml = ExceptionXml;
+            this.ExceptionXml = exceptionXml;
             this.Layers = layers;
             this.Systems = systems;
             this.SourceComputer = machineName;

@@ -228,7 +228,7 @@ namespace Leap.Diagnostics.Data
 		{
 			SqlParameter[] param = new SqlParameter[] { new SqlParameter("@Ids", SqlDbType.VarChar) };
 			List<Model.Error> errors = new List<Leap.Diagnostics.Model.Error>();
-			List<int> ams = new List<int>();
+			List<int> errorIds = new List<int>();
 		
 			List<string> idLists = new List<string>();
 
@@ -254,9 +254,9 @@ namespace Leap.Diagnostics.Data
 					while (reader.Read())
 					{
 						Model.Error error = Read(reader);
-						if (!ams.Contains(error.Id))
+						if (!errorIds.Contains(error.Id))
 						{
-							ams.Add(error.Id);
+							errorIds.Add(error.Id);
 							errors.Add(error);
 						}
 					}

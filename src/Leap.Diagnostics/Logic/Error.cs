@@ -216,8 +216,6 @@ namespace Leap.Diagnostics.Logic
 
         public static Dictionary<int, Error> GetByOccurenceIds(IEnumerable<int> occurenceIds)
         {
-            Leap.Diagnostics.Data.Error dal = new Leap.Diagnostics.Data.Error();
-
             List<Leap.Diagnostics.Model.Error> errors = dal.GetByOccurenceIds(occurenceIds);
 
             Dictionary<int, Error> results = new Dictionary<int, Error>();

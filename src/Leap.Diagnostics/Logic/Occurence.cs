@@ -106,15 +106,11 @@ namespace Leap.Diagnostics.Logic
 
         public static List<Occurence> Search(Leap.Diagnostics.Model.ErrorSearch search, out int totalRows)
         {
-            Leap.Diagnostics.Data.Occurence dal = new Leap.Diagnostics.Data.Occurence();
-
             return LogicFactory.ConvertObjectListToLogicList<Leap.Diagnostics.Model.Occurence,Occurence>(dal.Search(search, out totalRows));
         }
 
         public static List<Occurence> Search(Leap.Diagnostics.Model.ErrorSearch search)
         {
-            Leap.Diagnostics.Data.Occurence dal = new Leap.Diagnostics.Data.Occurence();
-
             int totalRows;
 
             return Search(search, out totalRows);
@@ -123,15 +119,11 @@ namespace Leap.Diagnostics.Logic
 
         public static Occurence GetByGuid(System.Guid guid)
         {
-            Leap.Diagnostics.Data.Occurence dal = new Leap.Diagnostics.Data.Occurence();
-
             return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.Occurence, Occurence>(dal.GetByGuid(guid));
         }
 
         public static Occurence Pop()
         {
-            Leap.Diagnostics.Data.Occurence dal = new Leap.Diagnostics.Data.Occurence();
-
             return LogicFactory.ConvertToLogic<Leap.Diagnostics.Model.Occurence, Occurence>(dal.PopOccurence());
         }
     }

@@ -134,11 +134,11 @@ namespace Leap.Diagnostics.Logic
 
         public static TagsError GetByErrorIdAndTagId(int errorId, int tagId)
         {
-            Model.TagsError temp = dal.GetByErrorIdAndTagId(errorId, tagId);
+            Model.TagsError tagsError = dal.GetByErrorIdAndTagId(errorId, tagId);
 
-            if (temp != null)
+            if (tagsError != null)
             {
-                return new TagsError(temp);
+                return new TagsError(tagsError);
             }
             else
             {
